@@ -1,5 +1,5 @@
 using System;
-using PubSubLog;
+using NLog;
 
 namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core 
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Text;
-using PubSubLog;
+using NLog;
 using BrireRen.Talvovio.Messaging;
 using BrireRen.Talvovio.Messaging.Tools.Sdkperf.Config;
 using BrireRen.Talvovio.Messaging.Cache;

@@ -9,11 +9,11 @@ using BrireRen.Talvovio.Messaging;
 using BrireRen.Talvovio.Messaging.Cache;
 using BrireRen.Talvovio.Messaging.SDT;
 using System.Security.Cryptography.X509Certificates;
-using PubSubLog;
+using NLog;
 
 using BrireRen.Talvovio.Messaging.Tools.Sdkperf.Config;
 using BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils;
-using BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils.DataTypes;
+using static BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils.DataTypes;
 using BrireRen.Talvovio.Messaging.Common;
 
 
@@ -90,7 +90,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
         /// </summary>
         public static int TX_STAT_OFFSET = 1000;
 
-        private static PubSubLog.Logger logger = PubSubLog.LogManager.GetCurrentClassLogger();
+        private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private string m_clientIdStr;
         private int m_clientId;

@@ -1,5 +1,5 @@
 using System;
-using BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils.DataTypes;
+using static BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils.DataTypes;
 
 namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core 
 {

@@ -27,7 +27,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
         private List<CacheThread> m_cacheThreadsList;
         private List<QueueBrowserThread> m_browserThreadsList;
 
-        private static PubSubLog.Logger logger = PubSubLog.LogManager.GetCurrentClassLogger();
+        private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
         
         private ClientProperties m_clientProps;
         private StatsProperties m_rxStatsProps;

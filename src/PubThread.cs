@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using PubSubLog;
+using NLog;
 using BrireRen.Talvovio.Messaging.Tools.Sdkperf.Config;
 using BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils;
 

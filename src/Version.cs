@@ -12,7 +12,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
     /// </summary>
     class Version
     {
-        internal static PubSubLog.Logger logger = PubSubLog.LogManager.GetCurrentClassLogger();
+        internal static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
         internal static string _AssemblyVersion = @"-";
         internal static string _FileVersion = @"-";
         internal static string _BuildDate = @"-";

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
-using C5;
 
-using PubSubLog;
+using NLog;
 
 namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils
 {
@@ -202,7 +201,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils
         {
             Unknown,
             Xpe,
-            Topic
+            Topic,
+            Auto
         }
 
         public class AuthenticationScheme
@@ -295,7 +295,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils
             }
         }
 
-        private static PubSubLog.Logger logger = PubSubLog.LogManager.GetCurrentClassLogger();
+        private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Builds the list for structured-data messages. Message i takes SDM id, topic and queue at
