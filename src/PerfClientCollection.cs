@@ -365,8 +365,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
         {            
             // A Connected client wins and ends the scan. Otherwise the last Connecting or
             // Reconnecting client seen decides the result. If no client is in any of these states,
-            // the initial Connected is returned. The result is the lower-cased enum name.
-            CscsmpClient.ClientStateType overallState = CscsmpClient.ClientStateType.Connected;
+            // the initial Disconnected is returned. The result is the lower-cased enum name.
+            CscsmpClient.ClientStateType overallState = CscsmpClient.ClientStateType.Disconnected;
 
             //Give precedence to connected states over disconnected states            
             foreach (CscsmpClient cs in m_clientList)
@@ -410,7 +410,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             {
                 StringBuilder errorDesc = new StringBuilder();
                 errorDesc.Append("PerfClientCollection: Client Index out of range.  Range (0-");
-                errorDesc.Append(m_clientList.Count);
+                errorDesc.Append(m_clientList.Count - 1);
                 errorDesc.Append("), Index used: ");
                 errorDesc.Append(clientIndex);
 
@@ -426,7 +426,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             {
                 StringBuilder errorDesc = new StringBuilder();
                 errorDesc.Append("PerfClientCollection: Client Index out of range.  Range (0-");
-                errorDesc.Append(m_clientList.Count);
+                errorDesc.Append(m_clientList.Count - 1);
                 errorDesc.Append("), Index used: ");
                 errorDesc.Append(clientIndex);
 
@@ -466,7 +466,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             {
                 StringBuilder errorDesc = new StringBuilder();
                 errorDesc.Append("PerfClientCollection: Client Index out of range.  Range (0-");
-                errorDesc.Append(m_clientList.Count);
+                errorDesc.Append(m_clientList.Count - 1);
                 errorDesc.Append("), Index used: ");
                 errorDesc.Append(clientIndex);
 
@@ -698,7 +698,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                     StringBuilder errorDesc = new StringBuilder();
 
                     errorDesc.Append("PerfClientCollection: Client Index out of range.  Range (0-");
-                    errorDesc.Append(m_clientList.Count);
+                    errorDesc.Append(m_clientList.Count - 1);
                     errorDesc.Append("), Index used: ");
                     errorDesc.Append(clientIndex);
 
