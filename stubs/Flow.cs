@@ -378,16 +378,17 @@ namespace BrireRen.Talvovio.Messaging
         internal void Post(Spooled s)
         {
             m_session.CountRx(s.Msg, MessageCacheStatus.LIVE);
-            m_session.Context.Post(() => Deliver(s));
+            long post = ++s.Posts;
+            m_session.Context.Post(() => Deliver(s, post));
         }
 
-        private void Deliver(Spooled s)
+        private void Deliver(Spooled s, long post)
         {
             Message copy;
             EventHandler<MessageEventArgs> handler = m_msgHandler;
             lock (m_endpoint.Router.Lock)
             {
-                if (s.Removed || s.InFlight != this)
+                if (s.Removed || s.InFlight != this || s.Posts != post)
                     return;
                 if (m_tx == null)
                     s.Endpoint.Remove(s);

@@ -402,6 +402,10 @@ namespace BrireRen.Talvovio.Messaging
         internal RouterEndpoint Endpoint;
         internal long Seq;
         internal Flow InFlight;
+        /// <summary>
+        /// Counts the times the message was handed to a flow; only the latest hand-over delivers.
+        /// </summary>
+        internal long Posts;
         internal bool Redelivered;
         internal bool Removed;
     }

@@ -146,7 +146,9 @@ namespace BrireRen.Talvovio.Messaging
 
         /// <summary>
         /// Returns the uncommitted messages (of one flow, or all when flow is null) to their
-        /// endpoints, marked redelivered, and offers them again.
+        /// endpoints, marked redelivered, and offers them again. Later messages already handed
+        /// to those flows but not yet taken are pulled back too, so that delivery starts again
+        /// from the first returned message, in order.
         /// </summary>
         internal void ReturnMessages(Flow flow)
         {
@@ -162,7 +164,14 @@ namespace BrireRen.Talvovio.Messaging
                     endpoints.Add(s.Endpoint);
             }
             foreach (RouterEndpoint e in endpoints)
+            {
+                foreach (Spooled s in e.Spool)
+                {
+                    if (s.InFlight != null && (flow == null ? m_flows.Contains(s.InFlight) : s.InFlight == flow))
+                        s.InFlight = null;
+                }
                 e.Pump();
+            }
         }
 
         private void CheckOpen()
