@@ -325,6 +325,19 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         }
 
         [Fact]
+        public void PublishToAMissingQueueIsRejectedIntoTheLastErrorResponse()
+        {
+            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            {
+                PublishOne(clients, null, TestSupport.UniqueName("missing/q"));
+
+                Assert.True(TestSupport.WaitUntil(delegate { return TestSupport.RxStat(clients, 0, PerfStats.StatType.NumNackEvents) == 1; }, 2000));
+                Assert.Equal(0, TestSupport.RxStat(clients, 0, PerfStats.StatType.NumAckEvents));
+                Assert.Equal(SDKErrorSubcode.UNKNOWN_QUEUE_NAME, clients.GetLastErrorResponse(0).SubCode);
+            }
+        }
+
+        [Fact]
         public void ReplayFromTheBeginningDeliversEarlierMessagesAgain()
         {
             using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
