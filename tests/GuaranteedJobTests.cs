@@ -30,13 +30,6 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
             return stats;
         }
 
-        private static PerfClientCollection Connected(ClientProperties clientProps, StatsProperties stats)
-        {
-            PerfClientCollection clients = new PerfClientCollection(clientProps, stats);
-            clients.Connect();
-            return clients;
-        }
-
         private static void Provision(PerfClientCollection clients, string name, bool isTopic, bool isAdding)
         {
             clients.EndpointProvisioning(new List<string> { name }, isTopic, isAdding, null, -1, -1, null, -1, null, -1, 0);
@@ -55,16 +48,6 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         private static List<string> BindTemp(PerfClientCollection clients, bool isTopic, int numEndpoints, string topic)
         {
             return clients.TempEndpointUpdate(isTopic, numEndpoints, new List<string> { topic }, NONE, -1, -1, null, -1, false, false, null, -1, "", -1, -1, false, "", "");
-        }
-
-        /// <summary>
-        /// Runs StartPublishing to its end and stops it.
-        /// </summary>
-        private static void PublishAll(PerfClientCollection clients, PublishProperties publishProps, StatsProperties stats)
-        {
-            clients.StartPublishing(publishProps, stats);
-            Assert.True(TestSupport.WaitUntil(delegate { return !clients.IsPublishing(); }, 5000));
-            clients.StopPublishing();
         }
 
         /// <summary>
@@ -110,7 +93,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         public void DirectPublishingIsThrottledCheckedAndCounted()
         {
             StatsProperties stats = NewCheckedStats();
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), stats))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), stats))
             {
                 string topic = TestSupport.UniqueName("pub/direct");
                 clients.SubscriptionUpdate(new List<string> { topic }, true, "", DataTypes.SubscriptionType.Topic);
@@ -136,7 +119,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
             StatsProperties stats = NewCheckedStats();
             ClientProperties clientProps = TestSupport.NewClientProps(1);
             clientProps.SmoothPubCalcLat = true;
-            using (PerfClientCollection clients = Connected(clientProps, stats))
+            using (PerfClientCollection clients = TestSupport.Connected(clientProps, stats))
             {
                 string queue = TestSupport.UniqueName("pub/q");
                 Provision(clients, queue, false, true);
@@ -145,7 +128,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 // Far above what one thread sends, so it is behind its schedule on nearly every message.
                 publishProps.MsgRate = 1e6;
 
-                PublishAll(clients, publishProps, stats);
+                TestSupport.PublishAll(clients, publishProps, stats);
 
                 AssertReceivedAndChecked(clients, 50);
                 Assert.Equal(50, clients.GetSdkStat(CscsmpClient.TX_STAT_OFFSET + 2));
@@ -156,7 +139,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void EndpointProvisioningCreatesAndDeletesQueuesAndTopicEndpoints()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string queue = TestSupport.UniqueName("prov/q");
                 string endpoint = TestSupport.UniqueName("prov/te");
@@ -182,7 +165,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void QueueBindDeliversOnlyWhileStartedBoundAndSelected()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string queue = TestSupport.UniqueName("bind/q");
                 Provision(clients, queue, false, true);
@@ -199,7 +182,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 clients.StopData();
                 PublishProperties publishProps = TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue }, 20);
                 publishProps.PartitionKeyList = new string[] { "a", "b" };
-                PublishAll(clients, publishProps, new StatsProperties());
+                TestSupport.PublishAll(clients, publishProps, new StatsProperties());
                 AssertRecvStays(clients, 1);
 
                 clients.StartData();
@@ -211,14 +194,14 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void TopicEndpointReceivesItsTopicUntilUnsubscribed()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string endpoint = TestSupport.UniqueName("dte/te");
                 string topic = TestSupport.UniqueName("dte/t");
                 Provision(clients, endpoint, true, true);
                 BindTopicEndpoint(clients, endpoint, topic, true, false);
 
-                PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[] { topic }, new string[0], 20), new StatsProperties());
+                TestSupport.PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[] { topic }, new string[0], 20), new StatsProperties());
                 Assert.Equal(20, TestSupport.WaitForRecv(clients, 0, 20));
 
                 // Unsubscribed, the endpoint keeps nothing published on the topic while unbound.
@@ -232,7 +215,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void TempEndpointsReceiveTheirTopicsUntilReleased()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string queueTopic = TestSupport.UniqueName("temp/tq");
                 string endpointTopic = TestSupport.UniqueName("temp/te");
@@ -242,7 +225,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 Assert.Equal(3, new HashSet<string>(names).Count);
 
                 // Each message on the queue topic goes into both temporary queues.
-                PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[] { queueTopic, endpointTopic }, new string[0], 20), new StatsProperties());
+                TestSupport.PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[] { queueTopic, endpointTopic }, new string[0], 20), new StatsProperties());
                 Assert.Equal(30, TestSupport.WaitForRecv(clients, 0, 30));
 
                 clients.UnbindAllTempEndpoints();
@@ -265,7 +248,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void MappedTopicRoutesIntoTheQueueUntilUnmapped()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string queue = TestSupport.UniqueName("map/q");
                 string topic = TestSupport.UniqueName("map/t");
@@ -273,7 +256,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 BindQueue(clients, queue, "", true, false, false, 0);
                 clients.MapTopics(queue, new List<string> { topic }, true);
 
-                PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[] { topic }, new string[0], 10), new StatsProperties());
+                TestSupport.PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[] { topic }, new string[0], 10), new StatsProperties());
                 Assert.Equal(10, TestSupport.WaitForRecv(clients, 0, 10));
 
                 clients.MapTopics(queue, new List<string> { topic }, false);
@@ -285,7 +268,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void ExclusiveQueueFlowTurnsActiveWhenTheActiveOneUnbinds()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(2), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(2), new StatsProperties()))
             {
                 string queue = TestSupport.UniqueName("afi/q");
                 Provision(clients, queue, false, true);
@@ -311,12 +294,12 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         {
             StatsProperties stats = new StatsProperties();
             stats.WantOrderCheck = true;
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(2), stats))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(2), stats))
             {
                 string queue = TestSupport.UniqueName("ack/q");
                 Provision(clients, queue, false, true);
 
-                PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue }, 20), stats);
+                TestSupport.PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue }, 20), stats);
 
                 List<string> expected = new List<string> { "10", "10" };
                 TestSupport.WaitUntil(delegate { return expected.SequenceEqual(clients.getLastAckedMsgId(PerfClientCollection.ALL_CLIENTS_INDEX)); }, 2000);
@@ -327,7 +310,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void PublishToAMissingQueueIsRejectedIntoTheLastErrorResponse()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 PublishOne(clients, null, TestSupport.UniqueName("missing/q"));
 
@@ -340,12 +323,12 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void ReplayFromTheBeginningDeliversEarlierMessagesAgain()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string queue = TestSupport.UniqueName("replay/q");
                 Provision(clients, queue, false, true);
                 BindQueue(clients, queue, "", true, false, false, 0);
-                PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue }, 10), new StatsProperties());
+                TestSupport.PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue }, 10), new StatsProperties());
                 Assert.Equal(10, TestSupport.WaitForRecv(clients, 0, 10));
                 BindQueue(clients, queue, "", false, false, false, 0);
 

@@ -52,6 +52,23 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
             return publishProps;
         }
 
+        public static PerfClientCollection Connected(ClientProperties clientProps, StatsProperties stats)
+        {
+            PerfClientCollection clients = new PerfClientCollection(clientProps, stats);
+            clients.Connect();
+            return clients;
+        }
+
+        /// <summary>
+        /// Runs StartPublishing to its end and stops it.
+        /// </summary>
+        public static void PublishAll(PerfClientCollection clients, PublishProperties publishProps, StatsProperties stats)
+        {
+            clients.StartPublishing(publishProps, stats);
+            Assert.True(WaitUntil(delegate { return !clients.IsPublishing(); }, 5000));
+            clients.StopPublishing();
+        }
+
         /// <summary>
         /// Polls the condition every 20 ms until it holds or timeoutMs has passed; returns whether
         /// it held.

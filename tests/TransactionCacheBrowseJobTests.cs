@@ -15,13 +15,6 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
     /// </summary>
     public class TransactionCacheBrowseJobTests
     {
-        private static PerfClientCollection Connected(ClientProperties clientProps, StatsProperties stats)
-        {
-            PerfClientCollection clients = new PerfClientCollection(clientProps, stats);
-            clients.Connect();
-            return clients;
-        }
-
         private static void ProvisionQueue(PerfClientCollection clients, string queue)
         {
             clients.EndpointProvisioning(new List<string> { queue }, false, true, null, -1, -1, null, -1, null, -1, 0);
@@ -30,16 +23,6 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         private static void BindQueue(PerfClientCollection clients, string queue, string transactedSessionName)
         {
             clients.QueueUpdate(new List<string> { queue }, new List<string> { "" }, true, false, false, transactedSessionName, -1, -1, false, "", "", 0);
-        }
-
-        /// <summary>
-        /// Runs StartPublishing to its end and stops it.
-        /// </summary>
-        private static void PublishAll(PerfClientCollection clients, PublishProperties publishProps, StatsProperties stats)
-        {
-            clients.StartPublishing(publishProps, stats);
-            Assert.True(TestSupport.WaitUntil(delegate { return !clients.IsPublishing(); }, 5000));
-            clients.StopPublishing();
         }
 
         /// <summary>
@@ -57,7 +40,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         {
             ClientProperties clientProps = TestSupport.NewClientProps(1);
             clientProps.CacheName = "cache";
-            return Connected(clientProps, new StatsProperties());
+            return TestSupport.Connected(clientProps, new StatsProperties());
         }
 
         private static void CacheRequest(PerfClientCollection clients, string topic, bool waitForConfirm)
@@ -68,8 +51,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void TransactedPublishDeliversOnlyCommittedTransactions()
         {
-            using (PerfClientCollection receiver = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
-            using (PerfClientCollection publisher = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection receiver = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection publisher = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string queue = TestSupport.UniqueName("xa/pub");
                 ProvisionQueue(receiver, queue);
@@ -84,7 +67,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 publishProps.ADTransactionSize = 5;
                 publishProps.ADTransactionRollbackInterval = 2;
                 publishProps.SkipFinalCommit = true;
-                PublishAll(publisher, publishProps, new StatsProperties());
+                TestSupport.PublishAll(publisher, publishProps, new StatsProperties());
                 Assert.Equal(5, Settled(receiver, PerfStats.StatType.NumMsgsRecv, 5));
 
                 publisher.CommitTransaction(name, false, 0);
@@ -106,8 +89,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         {
             StatsProperties stats = new StatsProperties();
             stats.WantOrderCheck = true;
-            using (PerfClientCollection receiver = Connected(TestSupport.NewClientProps(1), stats))
-            using (PerfClientCollection publisher = Connected(TestSupport.NewClientProps(1), stats))
+            using (PerfClientCollection receiver = TestSupport.Connected(TestSupport.NewClientProps(1), stats))
+            using (PerfClientCollection publisher = TestSupport.Connected(TestSupport.NewClientProps(1), stats))
             {
                 string queue = TestSupport.UniqueName("xa/recv");
                 ProvisionQueue(receiver, queue);
@@ -115,7 +98,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 string name = receiver.OpenTransactedSession(0, 5, 2, 0);
                 BindQueue(receiver, queue, name);
 
-                PublishAll(publisher, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue }, 20), stats);
+                TestSupport.PublishAll(publisher, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue }, 20), stats);
 
                 Assert.Equal(20, Settled(receiver, PerfStats.StatType.NumMsgsRecv, 20));
                 Assert.True(TestSupport.RxStat(receiver, 0, PerfStats.StatType.NumMsgsRedelivered) > 0);
@@ -134,7 +117,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
             using (PerfClientCollection clients = ConnectedWithCache())
             {
                 string topic = TestSupport.UniqueName("cache/req");
-                PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Direct, new string[] { topic }, new string[0], 10), new StatsProperties());
+                TestSupport.PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Direct, new string[] { topic }, new string[0], 10), new StatsProperties());
 
                 CacheRequest(clients, topic, true);
                 Assert.Equal(10, Settled(clients, PerfStats.StatType.NumCacheMsgsRecv, 10));
@@ -165,7 +148,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
             using (PerfClientCollection clients = ConnectedWithCache())
             {
                 string topic = TestSupport.UniqueName("cache/thread");
-                PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Direct, new string[] { topic }, new string[0], 10), new StatsProperties());
+                TestSupport.PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Direct, new string[] { topic }, new string[0], 10), new StatsProperties());
 
                 CacheProperties cacheProps = new CacheProperties();
                 cacheProps.TopicsList = new string[] { topic };
@@ -200,13 +183,13 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         {
             StatsProperties sdmStats = new StatsProperties();
             sdmStats.WantSdmCheck = true;
-            using (PerfClientCollection receiver = Connected(TestSupport.NewClientProps(1), sdmStats))
-            using (PerfClientCollection publisher = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection receiver = TestSupport.Connected(TestSupport.NewClientProps(1), sdmStats))
+            using (PerfClientCollection publisher = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string topic = TestSupport.UniqueName("sdm");
                 receiver.SubscriptionUpdate(new List<string> { topic }, true, "", DataTypes.SubscriptionType.Topic);
 
-                PublishAll(publisher, TestSupport.NewPublishProps(MessageDeliveryMode.Direct, new string[] { topic }, new string[0], 20), sdmStats);
+                TestSupport.PublishAll(publisher, TestSupport.NewPublishProps(MessageDeliveryMode.Direct, new string[] { topic }, new string[0], 20), sdmStats);
                 Assert.Equal(20, Settled(receiver, PerfStats.StatType.NumMsgsCrcSdmOk, 20));
                 Assert.Equal(20, TestSupport.RxStat(receiver, 0, PerfStats.StatType.NumMsgsRecv));
 
@@ -219,14 +202,14 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         [Fact]
         public void QueueBrowsingSeesQueuedMessagesAndDeletesEveryNth()
         {
-            using (PerfClientCollection clients = Connected(TestSupport.NewClientProps(1), new StatsProperties()))
+            using (PerfClientCollection clients = TestSupport.Connected(TestSupport.NewClientProps(1), new StatsProperties()))
             {
                 string queue = TestSupport.UniqueName("browse/freq");
                 string bufQueue = TestSupport.UniqueName("browse/buf");
                 ProvisionQueue(clients, queue);
                 ProvisionQueue(clients, bufQueue);
                 // With two queues the messages alternate between them: 10 each, nobody bound.
-                PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue, bufQueue }, 20), new StatsProperties());
+                TestSupport.PublishAll(clients, TestSupport.NewPublishProps(MessageDeliveryMode.Persistent, new string[0], new string[] { queue, bufQueue }, 20), new StatsProperties());
 
                 // Every 3rd browsed message is deleted: 3, 6 and 9.
                 QueueBrowserProperties browseProps = new QueueBrowserProperties();
