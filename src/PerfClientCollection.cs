@@ -1454,7 +1454,10 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             else
             {
                 m_clientList[clientIndex].ResetStats();
-                m_pubThreadsList[clientIndex].Reset();
+                for (int index = 0; index < m_clientProps.NumPubsPerClient; ++index)
+                {
+                    m_pubThreadsList[clientIndex * m_clientProps.NumPubsPerClient + index].Reset();
+                }
                 m_cacheThreadsList[clientIndex].Reset();
             }
         }
@@ -1491,7 +1494,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
         public PerfStats GetTxStats(Int32 clientIndex)
         {
-            if (clientIndex == ALL_CLIENTS_INDEX)
+            if (clientIndex == ALL_CLIENTS_INDEX || m_clientProps.NumPubsPerClient > 1)
             {
                 Int32 latencyNuminitBuckets = 0;
                 Int32 latencyGrainityUsedToInit = 0;
@@ -1503,8 +1506,12 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
                 foreach (PubThread pubThread in m_pubThreadsList)
                 {
-                    PerfStats threadStats = pubThread.TxStats;
-                    aggregateStats.Aggregate(threadStats);
+                    // One client's aggregate takes only its own publishers.
+                    if (clientIndex == ALL_CLIENTS_INDEX || m_pubThreadsList.IndexOf(pubThread) / m_clientProps.NumPubsPerClient == clientIndex)
+                    {
+                        PerfStats threadStats = pubThread.TxStats;
+                        aggregateStats.Aggregate(threadStats);
+                    }
                 }
 
                 return aggregateStats;

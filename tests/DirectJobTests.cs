@@ -182,26 +182,45 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
         {
             string prefix = TestSupport.UniqueName("direct-stats") + "/";
             string topic = TestSupport.UniqueName("direct-stats");
-            using (PerfClientCollection clients = Connected(2, prefix))
+            ClientProperties clientProps = TestSupport.NewClientProps(2);
+            clientProps.ClientNamePrefix = prefix;
+            // Two smooth publishers a client, each far behind its schedule, so each counts times behind.
+            clientProps.NumPubsPerClient = 2;
+            clientProps.SmoothPubCalcLat = true;
+            using (PerfClientCollection clients = TestSupport.Connected(clientProps, new StatsProperties()))
             {
                 Subscribe(clients, DataTypes.SubscriptionType.Topic, ALL, topic);
-                clients.StartPublishing(TestSupport.NewPublishProps(MessageDeliveryMode.Direct, new string[] { topic }, new string[0], 10), new StatsProperties());
+                PublishProperties publishProps = TestSupport.NewPublishProps(MessageDeliveryMode.Direct, new string[] { topic }, new string[0], 40);
+                publishProps.MsgRate = 1e6;
+                TestSupport.PublishAll(clients, publishProps, new StatsProperties());
 
-                Assert.Equal(10, TestSupport.WaitForRecv(clients, 0, 10));
-                Assert.Equal(10, TestSupport.WaitForRecv(clients, 1, 10));
-                Assert.Equal(20, TestSupport.RxStat(clients, ALL, PerfStats.StatType.NumMsgsRecv));
-                Assert.Equal(5, clients.GetSdkStat(TX_DATA_MSGS, 0));
-                Assert.Equal(10, clients.GetSdkStat(TX_DATA_MSGS));
-                Assert.Equal(10, clients.GetSdkStat(RX_DATA_MSGS, 1));
+                Assert.Equal(40, TestSupport.WaitForRecv(clients, 0, 40));
+                Assert.Equal(40, TestSupport.WaitForRecv(clients, 1, 40));
+                Assert.Equal(80, TestSupport.RxStat(clients, ALL, PerfStats.StatType.NumMsgsRecv));
+                Assert.Equal(20, clients.GetSdkStat(TX_DATA_MSGS, 0));
+                Assert.Equal(40, clients.GetSdkStat(TX_DATA_MSGS));
+                Assert.Equal(40, clients.GetSdkStat(RX_DATA_MSGS, 1));
+
+                // Each client's transmit stats come from its own two publishers.
+                PerfStats.StatType behind = PerfStats.StatType.PsmNumTimesBehind;
+                long behind0 = clients.GetTxStats(0).GetStat(behind);
+                long behind1 = clients.GetTxStats(1).GetStat(behind);
+                Assert.True(behind0 > 0 && behind1 > 0);
+                Assert.Equal(clients.GetTxStats().GetStat(behind), behind0 + behind1);
 
                 string text = clients.ToString();
                 Assert.Contains("Client Name: " + prefix + "1", text);
                 Assert.Contains("Client Name: " + prefix + "2", text);
 
-                clients.StopPublishing();
+                clients.ResetStats(1);
+                Assert.Equal(0, clients.GetTxStats(1).GetStat(behind));
+                Assert.Equal(behind0, clients.GetTxStats().GetStat(behind));
+                Assert.Equal(0, TestSupport.RxStat(clients, 1, PerfStats.StatType.NumMsgsRecv));
+                Assert.Equal(40, TestSupport.RxStat(clients, 0, PerfStats.StatType.NumMsgsRecv));
+
                 clients.ResetStats();
                 Assert.Equal(0, TestSupport.RxStat(clients, ALL, PerfStats.StatType.NumMsgsRecv));
-                Assert.Equal(0, TestSupport.RxStat(clients, 1, PerfStats.StatType.NumMsgsRecv));
+                Assert.Equal(0, clients.GetTxStats().GetStat(behind));
                 Assert.Equal(0, clients.GetSdkStat(TX_DATA_MSGS));
                 Assert.Equal(0, clients.GetSdkStat(RX_DATA_MSGS));
             }
