@@ -994,7 +994,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 // Bad DA/DLO or demux syntax throws ArgumentException here, before any request is
                 // counted or sent.
                 _BuildTopicFromExpression(topicExpr, out topicProps, out demuxId, out subscribeFlags);
-                ITopic topic = ContextFactory.Instance.CreateTopic(topicExpr);
+                ITopic topic = ContextFactory.Instance.CreateTopic(topicProps);
 
                 // The request is counted as sent before the API call, so a request that throws
                 // still shows up in this stat.

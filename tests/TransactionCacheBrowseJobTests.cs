@@ -134,11 +134,15 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 CacheRequest(clients, TestSupport.UniqueName("cache/empty"), true);
                 Assert.Equal(1, TestSupport.RxStat(clients, 0, PerfStats.StatType.NumCacheReqIncompNoData));
 
+                // A demux id and flags are parsed off; the request goes to the topic alone.
+                CacheRequest(clients, String.Format("d1<DEMUX_ID/>{0}<TOPIC_END/>DA=1", topic), true);
+                Assert.Equal(30, Settled(clients, PerfStats.StatType.NumCacheMsgsRecv, 30));
+
                 // Whether the cancel or the answer comes first, the request gets one response.
                 CacheRequest(clients, topic, false);
                 clients.CancelCacheRequests(0);
-                Assert.Equal(4, Settled(clients, PerfStats.StatType.NumCacheRespRecv, 4));
-                Assert.Equal(4, TestSupport.RxStat(clients, 0, PerfStats.StatType.NumCacheReqSent));
+                Assert.Equal(5, Settled(clients, PerfStats.StatType.NumCacheRespRecv, 5));
+                Assert.Equal(5, TestSupport.RxStat(clients, 0, PerfStats.StatType.NumCacheReqSent));
             }
         }
 
