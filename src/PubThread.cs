@@ -449,8 +449,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                             {
                                 logger.Warn(errorMsg.ToString());
 
-                                // Wait for reconnect
-                                while (m_client.IsConnected == false)
+                                // Wait for reconnect, or for a stop
+                                while (m_client.IsConnected == false && m_shutdownFlag == false)
                                 {
                                     Thread.Sleep(1000);
                                 }

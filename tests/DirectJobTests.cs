@@ -418,6 +418,16 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 clients.StartPublishing(publishProps, new StatsProperties());
                 Assert.Equal(20, TestSupport.WaitForRecv(clients, 0, 20));
                 clients.StopPublishing();
+
+                // With StopOnError off, a send that fails waits for a reconnect; a stop ends that
+                // wait.
+                publishProps.NumMsgsAcrossAllClients = 1000;
+                publishProps.MsgRate = 100;
+                clients.StartPublishing(publishProps, new StatsProperties());
+                clients.Disconnect();
+                Thread.Sleep(200);
+                clients.StopPublishing();
+                Assert.False(clients.IsPublishing());
             }
         }
     }
