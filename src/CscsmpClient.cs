@@ -2032,7 +2032,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
         /// <summary>
         /// Sends the request as ASCII bytes in the binary attachment and waits up to 10 seconds for
-        /// a reply. The reply's attachment is decoded the same way, and an empty one yields "".
+        /// a reply. The reply's attachment is decoded the same way, and an empty or missing one
+        /// yields "".
         /// </summary>
         public string RequestReply(string topic, string request)
         {
@@ -2056,13 +2057,15 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
             IMessage replyMsg;
             m_session.SendRequest(requestMsg, out replyMsg, waitTimeoutInMsecs);
+            requestMsg.Dispose();
 
             string reply = "";
 
-            if(replyMsg.BinaryAttachment.Length != 0)
+            if(replyMsg.BinaryAttachment != null && replyMsg.BinaryAttachment.Length != 0)
             {
                 reply = encoding.GetString(replyMsg.BinaryAttachment, 0, replyMsg.BinaryAttachment.Length);
             }
+            replyMsg.Dispose();
 
             return reply;
         }

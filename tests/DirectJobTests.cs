@@ -287,14 +287,18 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
             IContext context = ContextFactory.Instance.CreateContext(new ContextProperties(), null);
             try
             {
-                // The far side answers each request with "reply to " and the request text.
+                // The far side answers each request with "reply to " and the request text, and an
+                // empty request with no attachment.
                 ISession farSide = null;
                 SessionProperties farProps = new SessionProperties();
                 farProps.Host = TestSupport.HOST;
                 farSide = context.CreateSession(farProps, delegate(object sender, MessageEventArgs args)
                 {
                     IMessage reply = ContextFactory.Instance.CreateMessage();
-                    reply.BinaryAttachment = Encoding.ASCII.GetBytes("reply to " + Encoding.ASCII.GetString(args.Message.BinaryAttachment));
+                    if (args.Message.BinaryAttachment.Length != 0)
+                    {
+                        reply.BinaryAttachment = Encoding.ASCII.GetBytes("reply to " + Encoding.ASCII.GetString(args.Message.BinaryAttachment));
+                    }
                     farSide.SendReply(args.Message, reply);
                     reply.Dispose();
                     args.Message.Dispose();
@@ -305,6 +309,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Tests
                 using (PerfClientCollection clients = Connected(2, ""))
                 {
                     Assert.Equal("reply to ping", clients.RequestReply(topic, "ping", 0));
+                    Assert.Equal("", clients.RequestReply(topic, "", 0));
 
                     // Unanswered, client 1 would wait its 10 s; disconnecting ends the wait the
                     // same way, with no reply.
