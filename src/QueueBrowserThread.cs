@@ -73,7 +73,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             }
             // Buffered messages are all removed through browsers[0], so buffering is only allowed
             // with a single queue.
-            if ( bufferedDelete && queues.Length > 1 ) {
+            if ( bufferedDelete && queues != null && queues.Length > 1 ) {
 				StringBuilder message = new StringBuilder();
                 message.AppendFormat("CLIENT {0}: Must use single queue browser when buffering messages", m_client.IdStr);
                 QueueBrowserThread.logger.Error(message.ToString());
@@ -177,7 +177,12 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             }
             
             // Browsers are disposed on every exit path, including after exceptions. Messages still
-            // held in the buffer at that point are neither removed nor disposed.
+            // held in the buffer at that point are disposed without being removed.
+            foreach ( IMessage msg in toDeleteBuffer ) 
+            {
+                msg.Dispose();
+            }
+            toDeleteBuffer.Clear();
             foreach ( IBrowser browser in browsers ) 
             {
                 browser.Dispose();
