@@ -116,9 +116,17 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
         /// <param name="disposing"></param>
         private void Dispose(bool disposing)
         {
+            // The finalizer (disposing false) leaves the threads, clients and contexts alone:
+            // they are managed objects that may already be finalized, and stopping waits.
+            if (!disposing)
+            {
+                return;
+            }
+
             // Order matters. Worker threads are stopped before the sessions they use are
-            // disconnected, and clients are disposed before the contexts they were created on. Any
-            // exception ends the sequence and is only logged, so the remaining steps are skipped.
+            // disconnected, and clients are disposed before the contexts they were created on. An
+            // exception while stopping or disconnecting is logged and the clients and contexts are
+            // still disposed; one while disposing ends the sequence and is only logged.
             try
             {
                 this.StopQueueBrowsing();
@@ -126,7 +134,14 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 this.StopPublishing();
 
                 this.Disconnect();
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Exception in destroy:", ex);
+            }
 
+            try
+            {
                 foreach (CscsmpClient client in m_clientList)
                 {
                     client.Dispose();
@@ -150,7 +165,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
         /// </summary>
         ~PerfClientCollection()
         {                                    
-            // This runs the same shutdown sequence as Dispose. The disposing flag is not read.
+            // Dispose(false) skips the shutdown sequence; only Dispose runs it.
             Dispose(false);
         }
         #endregion
