@@ -138,7 +138,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
 								System.Threading.Thread.Sleep (1000);
 								retries--;
 							}
-							if ( retries == 0 ) {
+							if ( !m_client.IsConnected ) {
                                 StringBuilder errorStr = new StringBuilder();
 								errorStr.AppendFormat("CLIENT {0}: Channel failed to return to up state.\n", m_client.IdStr );
                                 CacheThread.logger.Error(errorStr.ToString());

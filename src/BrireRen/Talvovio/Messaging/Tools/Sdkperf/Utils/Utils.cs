@@ -103,12 +103,12 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils
 
         /// <summary>
         /// Distributes elements round-robin: element k goes to bucket k % N and keeps its order
-        /// within the bucket. For example, 7 elements into 3 buckets gives sizes 3, 2 and 2. A
-        /// negative N returns null.
+        /// within the bucket. For example, 7 elements into 3 buckets gives sizes 3, 2 and 2. An
+        /// N of zero or less returns null.
         /// </summary>
         public static List<List<T>> SplitListIntoBuckets<T>(List<T> elementsList, int N)
         {
-            if (N < 0)
+            if (N <= 0)
             {
                 return null;
             }
