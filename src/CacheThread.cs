@@ -35,14 +35,14 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
                 CacheThread.logger.Info("CLIENT {0}: running cache request thread", m_client.IdStr);
             }
 
-            const int loggingThreshold = 1000;
+            const int lowRateMaxThreshold = 1000;
             // Gap between requests in ticks (10,000,000 per second); e.g. a rate of 500/s gives
             // 20,000 ticks = 2 ms. A rate of 0 makes this division fail before the loop starts.
             TimeSpan incrementDelay = TimeSpan.FromTicks((long)(10000000 / m_cacheProps.MsgRate ));
 			TimeSpan delay = TimeSpan.Zero;
-			DateTime nextReportTime = DateTime.MinValue;
+			DateTime nextRequestTime = DateTime.MinValue;
 			long msgsPublished = 0;
-			int statInterval = 10;
+			int lowRate_withTimingFactor = 10;
 			m_shutdownFlag = false;
 
             String[] topics = m_cacheProps.TopicsList;
@@ -87,22 +87,22 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
                     // Above 1000/s the thread sleeps only every 10th request, so requests go out
                     // in short bursts while the long-run rate holds. Waits are measured from the
                     // start time, not the previous request, so delays do not accumulate drift.
-                    if ( msgRate > loggingThreshold) 
+                    if ( msgRate > lowRateMaxThreshold) 
                     {
 					    // Less calculation, periodically wait for delay.
-					    if ( msgsPublished % statInterval == 0 ) 
+					    if ( msgsPublished % lowRate_withTimingFactor == 0 ) 
                         {
                             delay = TimeSpan.FromMilliseconds(incrementDelay.TotalMilliseconds * msgsPublished);
-                            nextReportTime = startTime + delay;
-                            _WaitUntil(nextReportTime);
+                            nextRequestTime = startTime + delay;
+                            _WaitUntil(nextRequestTime);
                         }
                     }
                     else
                     {
                         // calculate every loop
                         delay = TimeSpan.FromMilliseconds(incrementDelay.TotalMilliseconds * msgsPublished);
-                        nextReportTime = startTime + delay;
-                        _WaitUntil(nextReportTime);
+                        nextRequestTime = startTime + delay;
+                        _WaitUntil(nextRequestTime);
                     }
 
                     // cycle through the topics

@@ -510,8 +510,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                             }
                             else if (wantReplayFromMsgId != "")
                             {
-                                IReplicationGroupMessageId repGropMishId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
-                                flowProps.ReplayStartLocationEx = repGropMishId;
+                                IReplicationGroupMessageId replicationGroupMsgId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
+                                flowProps.ReplayStartLocationEx = replicationGroupMsgId;
                             }
                             else { //i.e. not specifying msg id or date defaults to beggining of replay
                                 ReplayStartLocation repLoc = ReplayStartLocation.Beginning;
@@ -621,7 +621,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 {
                     if (isAdding) //binding
                     {
-                        FlowData ff = new FlowData(this);
+                        FlowData flowData = new FlowData(this);
 
                         IEndpoint queueEndpoint = ContextFactory.Instance.CreateQueue(queueElement);
                         
@@ -652,8 +652,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                             }
                             else if (wantReplayFromMsgId != "")
                             {
-                                IReplicationGroupMessageId repGropMishId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
-                                flowProps.ReplayStartLocationEx = repGropMishId;
+                                IReplicationGroupMessageId replicationGroupMsgId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
+                                flowProps.ReplayStartLocationEx = replicationGroupMsgId;
                             }
                             else { //i.e. not specifying msg id or date defaults to beggining of replay
                                 ReplayStartLocation repLoc = ReplayStartLocation.Beginning;
@@ -693,7 +693,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         }
                         // As in TopicUpdate, the map entry exists before the bind so that flow
                         // events during the bind find it.
-                        m_queuesMap[queueElement] = ff;
+                        m_queuesMap[queueElement] = flowData;
                         if (m_clientProps.WantPropsClone)
                             flowProps = (FlowProperties)flowProps.Clone();
                         IFlow flow;
@@ -707,7 +707,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         }
                         else
                             flow = m_session.CreateFlow(flowProps, queueEndpoint, null, _HandleMessageEvent, _HandleFlowEvent);
-                        ff.FlowHandle = flow;
+                        flowData.FlowHandle = flow;
                     }
                     else { //unbind
                         if(m_queuesMap.ContainsKey(queueElement))
@@ -765,7 +765,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             {
                 for (int i = 0; i < numEndpoints; i++)
                 {
-                    FlowData ff = new FlowData(this);
+                    FlowData flowData = new FlowData(this);
 
                     IEndpoint endpoint = null;
                     ISubscription topic = null;
@@ -803,8 +803,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         }
                         else if (wantReplayFromMsgId != "")
                         {
-                            IReplicationGroupMessageId repGropMishId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
-                            flowProps.ReplayStartLocationEx = repGropMishId;
+                            IReplicationGroupMessageId replicationGroupMsgId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
+                            flowProps.ReplayStartLocationEx = replicationGroupMsgId;
                         }
                         else
                         {//i.e. not specifying msg id or date defaults to beggining of replay
@@ -910,7 +910,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                     }
                     else
                         flow = m_session.CreateFlow(flowProps, endpoint, topic, _HandleMessageEvent, _HandleFlowEvent, endpointProps);
-                    ff.FlowHandle = flow;
+                    flowData.FlowHandle = flow;
 
                     if (isTopic)
                     {
@@ -922,7 +922,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         // status is the one the events updated.
                         if (!m_tempTopicsMap.ContainsKey(endpointName))
                         {
-                            m_tempTopicsMap[endpointName] = ff;
+                            m_tempTopicsMap[endpointName] = flowData;
                         }
                     }
                     else
@@ -932,7 +932,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         endpointName = Helper.Destination.GetEncodedName(flow.GetDestination());
                         if (!m_tempQueuesMap.ContainsKey(endpointName))
                         {
-                            m_tempQueuesMap[endpointName] = ff;
+                            m_tempQueuesMap[endpointName] = flowData;
                         }
                     }
                     tempEndpoints.Add(endpointName);

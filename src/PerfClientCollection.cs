@@ -927,16 +927,16 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 }
             }
 
-            // Message ids are generated without an offset.
-            Int32 msgIDDelta = 0;
+            // The message list is given no minimum size.
+            Int32 minMsgsListSize = 0;
 
             if (statsCust.WantSdmCheck)
             {
-                Utils.DiskUtils.GenMsgListForSdm(publishProps, msgPropsList, msgIDDelta);
+                Utils.DiskUtils.GenMsgListForSdm(publishProps, msgPropsList, minMsgsListSize);
             }
             else
             {
-                Utils.DiskUtils.GenMsgList(publishProps, msgPropsList, msgIDDelta);
+                Utils.DiskUtils.GenMsgList(publishProps, msgPropsList, minMsgsListSize);
             }            
 
             // Integer division at each step drops any remainder. For example, 1000 messages with 3
@@ -1083,15 +1083,15 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
             try
             {              
-                Int32 msgIDDelta = 0;
+                Int32 minMsgsListSize = 0;
 
                 if (statsCust.WantSdmCheck)
                 {
-                    Utils.DiskUtils.GenMsgListForSdm(publishProps, msgPropsList, msgIDDelta);
+                    Utils.DiskUtils.GenMsgListForSdm(publishProps, msgPropsList, minMsgsListSize);
                 }
                 else
                 {
-                    Utils.DiskUtils.GenMsgList(publishProps, msgPropsList, msgIDDelta);
+                    Utils.DiskUtils.GenMsgList(publishProps, msgPropsList, minMsgsListSize);
                 }
 
                 // A single message is published directly on the caller's thread. More than one
@@ -1133,12 +1133,12 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         client.UpdatePublishProps(publishProps, index, transactedSessionToUse);
                         client.TxStatsProps = statsCust;
 
-                        // The client's tool data is told to expect exactly one message with no
-                        // pacing interval.
-                        Int64 numMsgsPubToPerfSession = 1;
-                        Int64 pubIntervalMs = 0;
+                        // The single message is number 1; a latency timestamp of 0 is stamped
+                        // when the message is sent.
+                        Int64 msgNum = 1;
+                        Int64 latTimestamp = 0;
 
-                        client.UpdateToolData(msgPropsList[0], numMsgsPubToPerfSession, pubIntervalMs);
+                        client.UpdateToolData(msgPropsList[0], msgNum, latTimestamp);
                         client.ResetMsg(index);
                         client.PublishMsg(msgPropsList[0], index);
                     }
@@ -1152,10 +1152,10 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                     client.UpdatePublishProps(publishProps, index, transactedSessionToUse);
                     client.TxStatsProps = statsCust;
                                         
-                    Int64 numMsgsPubToPerfSession = 1;
-                    Int64 pubIntervalMs = 0;
+                    Int64 msgNum = 1;
+                    Int64 latTimestamp = 0;
 
-                    client.UpdateToolData(msgPropsList[0], numMsgsPubToPerfSession, pubIntervalMs);                    
+                    client.UpdateToolData(msgPropsList[0], msgNum, latTimestamp);                    
                     client.ResetMsg(index);
                     client.PublishMsg(msgPropsList[0], index);
                 }
@@ -1511,13 +1511,13 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
         {
             if (clientIndex == ALL_CLIENTS_INDEX || m_clientProps.NumPubsPerClient > 1)
             {
-                Int32 latencyNuminitBuckets = 0;
-                Int32 latencyGrainityUsedToInit = 0;
-                Double latencyWarmupSecondsInMsec = 0;
+                Int32 latencyNumBuckets = 0;
+                Int32 latencyGranularity = 0;
+                Double latencyWarmupInSec = 0;
 
                 // The transmit aggregate is built with zero latency buckets, granularity and
                 // warmup.
-                PerfStats aggregateStats = new PerfStats("Aggregate", latencyNuminitBuckets, latencyGrainityUsedToInit, latencyWarmupSecondsInMsec, HighResolutionCounter.Frequency);
+                PerfStats aggregateStats = new PerfStats("Aggregate", latencyNumBuckets, latencyGranularity, latencyWarmupInSec, HighResolutionCounter.Frequency);
 
                 foreach (PubThread pubThread in m_pubThreadsList)
                 {

@@ -30,14 +30,14 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             : base(client)
         {
             this.m_producerIndex = producerIndex;
-            Int32 cur_max_resends = 0;
-            Int32 cur_max_send_ack = 0;
-            Int32 sample_interval_sec = 0;
+            Int32 latencyNumBuckets = 0;
+            Int32 latencyGranularity = 0;
+            Int32 latencyWarmupInSec = 0;
             this.m_partitionKeyIndex = 0;
             this.m_txStats = new PerfStats(m_client.IdStr,
-                                           cur_max_resends,
-                                           cur_max_send_ack,
-                                           sample_interval_sec,
+                                           latencyNumBuckets,
+                                           latencyGranularity,
+                                           latencyWarmupInSec,
                                            HighResolutionCounter.Frequency);
         }
 
@@ -96,7 +96,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             TimeSpan burstDuration = TimeSpan.Zero;
             TimeSpan interBurstDuration = TimeSpan.Zero;
             TimeSpan tickSpan = TimeSpan.FromTicks(ticksToDelay);
-            TimeSpan msgPubitionTimeAccumulated = TimeSpan.Zero;
+            TimeSpan msgPublishTimeAccumulated = TimeSpan.Zero;
             TimeSpan mtrCatchupComfortThreshold = TimeSpan.FromMilliseconds(200.0);
 
             String[] epLst = this.m_client.ClientProps.ExtraPropsList;
@@ -125,7 +125,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             bool burstOn = false; ;
             // A MaxResends of zero or less falls back to 3 attempts per message.
             int maxResends = this.m_client.ClientProps.MaxResends > 0 ? this.m_client.ClientProps.MaxResends : 3;
-            bool errorOccured = false;
+            bool msgSent = false;
             int lowRate_withTimingFactor = 10;
             this.m_shutdownFlag = false;
 
@@ -266,15 +266,15 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                             // still holds because each wait targets an absolute time.
                             if (msgSentCounter % lowRate_withTimingFactor == 0)
                             {
-                                msgPubitionTimeAccumulated = TimeSpan.FromMilliseconds(tickSpan.TotalMilliseconds * msgSentCounter);
-                                absolutePublishTime = absoluteTimeForMsgPublishingAfterBurstCalculation + msgPubitionTimeAccumulated;
+                                msgPublishTimeAccumulated = TimeSpan.FromMilliseconds(tickSpan.TotalMilliseconds * msgSentCounter);
+                                absolutePublishTime = absoluteTimeForMsgPublishingAfterBurstCalculation + msgPublishTimeAccumulated;
                                 timeDiffPubPublish = _WaitUntil(absolutePublishTime); 
                             }
                         }
                         else
                         {
-                            msgPubitionTimeAccumulated = TimeSpan.FromMilliseconds(tickSpan.TotalMilliseconds * msgSentCounter);
-                            absolutePublishTime = absoluteTimeForMsgPublishingAfterBurstCalculation + msgPubitionTimeAccumulated;
+                            msgPublishTimeAccumulated = TimeSpan.FromMilliseconds(tickSpan.TotalMilliseconds * msgSentCounter);
+                            absolutePublishTime = absoluteTimeForMsgPublishingAfterBurstCalculation + msgPublishTimeAccumulated;
                             timeDiffPubPublish = _WaitUntil(absolutePublishTime); 
                         }
 
@@ -326,8 +326,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         m_partitionKeyIndex++;
                     }
 
-                    errorOccured = false;
-                    for (int resends = 0; resends < maxResends && (m_shutdownFlag == false) && (errorOccured == false); resends++)
+                    msgSent = false;
+                    for (int resends = 0; resends < maxResends && (m_shutdownFlag == false) && (msgSent == false); resends++)
                     {
                         // Publish the message(s).
                         try
@@ -375,10 +375,9 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                             {
                                 m_client.PublishMsg(m_msgs[msgIndex], m_producerIndex);
                             }
-                            // Despite its name, errorOccured set to true means the send succeeded;
-                            // it ends the resend loop, and a value still false after the loop
-                            // means every resend failed.
-                            errorOccured = true;
+                            // A sent message ends the resend loop; a value still false after the
+                            // loop means every resend failed.
+                            msgSent = true;
 
                             if (msgSentCounter > maxMsgId)
                             {
@@ -460,7 +459,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
                         }
                     }
-                    if ((errorOccured == false) && (m_shutdownFlag == false))
+                    if ((msgSent == false) && (m_shutdownFlag == false))
                     {
                         logger.Warn("CLIENT {0}: Unable to successfully publish message number {1}. Retries exhausted. Moving on to next message.", m_client.IdStr, msgSentCounter);
                     }

@@ -228,13 +228,13 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
 			
 			// header
 			Array.Copy ( TOOL_DATA_HEADER, dest, TOOL_DATA_HEADER.Length );			
-			int novl = TOOL_DATA_HEADER.Length;
+			int offset = TOOL_DATA_HEADER.Length;
 
 			// flags
 			int flags = 0;			
 			// Reserve the flags slot now; its value is only known after every optional field has
 			// been added.
-			novl += 4;
+			offset += 4;
 			
 			// xml payload crc
 			if ( HasCrcXmlPayload() )
@@ -242,8 +242,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
 				// All integers are written big-endian, so the bytes are the same whatever the host
 				// byte order.
 				byte[] crc = BitConverter.GetBytes ( IPAddress.HostToNetworkOrder(m_crcXmlPayload) );
-				Buffer.BlockCopy ( crc, 0, dest, novl, crc.Length);
-				novl += crc.Length;
+				Buffer.BlockCopy ( crc, 0, dest, offset, crc.Length);
+				offset += crc.Length;
 				flags |= TOOLDATA_BIT_CRC_XMLBODY;
 			}
 			
@@ -251,8 +251,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
 			if ( HasStreamId() )
             {
 				byte[] id = BitConverter.GetBytes ( IPAddress.HostToNetworkOrder(m_streamId) ) ;
-				Buffer.BlockCopy ( id, 0, dest, novl, id.Length );
-				novl += id.Length;
+				Buffer.BlockCopy ( id, 0, dest, offset, id.Length );
+				offset += id.Length;
 				flags |= TOOLDATA_BIT_STREAM_ID;
 			}
 			
@@ -260,8 +260,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
 			if ( HasCrcBinAttach() )
             {
 				byte[] crc = BitConverter.GetBytes ( IPAddress.HostToNetworkOrder(m_crcBinAttach) ) ;
-				Buffer.BlockCopy ( crc, 0, dest, novl, crc.Length );
-				novl += crc.Length;
+				Buffer.BlockCopy ( crc, 0, dest, offset, crc.Length );
+				offset += crc.Length;
 				flags |= TOOLDATA_BIT_CRC_BINATTACH;
 			}
 			
@@ -269,8 +269,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
 			if ( HasMsgId() )
             {
 				byte[] id = BitConverter.GetBytes ( IPAddress.HostToNetworkOrder(m_msgId) ) ;
-				Buffer.BlockCopy ( id, 0, dest, novl, id.Length );
-				novl += id.Length;
+				Buffer.BlockCopy ( id, 0, dest, offset, id.Length );
+				offset += id.Length;
 				flags |= TOOLDATA_BIT_MSG_ID;
 			}
 			
@@ -278,8 +278,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
 			if ( HasLatency() )
             {
 				byte[] time = BitConverter.GetBytes ( IPAddress.HostToNetworkOrder(m_latency) );
-				Buffer.BlockCopy ( time, 0, dest, novl, time.Length );
-				novl += time.Length;
+				Buffer.BlockCopy ( time, 0, dest, offset, time.Length );
+				offset += time.Length;
 				flags |= TOOLDATA_BIT_LATENCY;
 			}
 			
