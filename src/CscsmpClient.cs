@@ -505,17 +505,14 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                                 // offset, and it is converted to UTC. For example, 10:00:00+02:00
                                 // becomes 08:00:00 UTC. Any other form throws FormatException from
                                 // ParseExact.
-                                ReplayStartLocation repLoc = ReplayStartLocation.Date(DateTime.ParseExact(wantReplayFromDate, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
-                                flowProps.ReplayStartLocationEx = repLoc;
+                                flowProps.ReplayStartLocationEx = ReplayStartLocation.Date(DateTime.ParseExact(wantReplayFromDate, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
                             }
                             else if (wantReplayFromMsgId != "")
                             {
-                                IReplicationGroupMessageId replicationGroupMsgId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
-                                flowProps.ReplayStartLocationEx = replicationGroupMsgId;
+                                flowProps.ReplayStartLocationEx = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
                             }
                             else { //i.e. not specifying msg id or date defaults to beggining of replay
-                                ReplayStartLocation repLoc = ReplayStartLocation.Beginning;
-                                flowProps.ReplayStartLocationEx = repLoc;
+                                flowProps.ReplayStartLocationEx = ReplayStartLocation.Beginning;
                             }
                         }
 
@@ -647,17 +644,14 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         {
                             if (wantReplayFromDate != "")
                             {
-                                ReplayStartLocation repLoc = ReplayStartLocation.Date(DateTime.ParseExact(wantReplayFromDate, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
-                                flowProps.ReplayStartLocationEx = repLoc;
+                                flowProps.ReplayStartLocationEx = ReplayStartLocation.Date(DateTime.ParseExact(wantReplayFromDate, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
                             }
                             else if (wantReplayFromMsgId != "")
                             {
-                                IReplicationGroupMessageId replicationGroupMsgId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
-                                flowProps.ReplayStartLocationEx = replicationGroupMsgId;
+                                flowProps.ReplayStartLocationEx = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
                             }
                             else { //i.e. not specifying msg id or date defaults to beggining of replay
-                                ReplayStartLocation repLoc = ReplayStartLocation.Beginning;
-                                flowProps.ReplayStartLocationEx = repLoc;
+                                flowProps.ReplayStartLocationEx = ReplayStartLocation.Beginning;
                             }
                         }
 
@@ -798,18 +792,15 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                     {
                         if (wantReplayFromDate != "")
                         {
-                            ReplayStartLocation repLoc = ReplayStartLocation.Date(DateTime.ParseExact(wantReplayFromDate, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
-                            flowProps.ReplayStartLocationEx = repLoc;
+                            flowProps.ReplayStartLocationEx = ReplayStartLocation.Date(DateTime.ParseExact(wantReplayFromDate, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
                         }
                         else if (wantReplayFromMsgId != "")
                         {
-                            IReplicationGroupMessageId replicationGroupMsgId = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
-                            flowProps.ReplayStartLocationEx = replicationGroupMsgId;
+                            flowProps.ReplayStartLocationEx = ContextFactory.Instance.CreateReplicationGroupMessageId(wantReplayFromMsgId);
                         }
                         else
                         {//i.e. not specifying msg id or date defaults to beggining of replay
-                            ReplayStartLocation repLoc = ReplayStartLocation.Beginning;
-                            flowProps.ReplayStartLocationEx = repLoc;
+                            flowProps.ReplayStartLocationEx = ReplayStartLocation.Beginning;
                         }
                     }
 
@@ -1390,7 +1381,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                     }
                     if (m_clientProps.WantPropsClone)
                         flowProps = (FlowProperties)flowProps.Clone();
-                    IFlow flow = m_session.CreateFlow(flowProps, endpoint, null, _HandleMessageEvent, _HandleFlowEvent);
+                    m_session.CreateFlow(flowProps, endpoint, null, _HandleMessageEvent, _HandleFlowEvent);
                 }
             }
             catch (OperationErrorException e)
@@ -1920,7 +1911,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 else
                 {
                     returnCode = m_session.Send(msg);
-                };
+                }
             }
             catch (OperationErrorException e)
             {
@@ -2212,8 +2203,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         foreach (String entryRef in perfStats.GetReplicationGroupMessageOOODetectionList(this)) {
                             idx++;
                             try {
-                                String msgIdStr = entryRef;
-                                IReplicationGroupMessageId other = ContextFactory.Instance.CreateReplicationGroupMessageId(msgIdStr);
+                                IReplicationGroupMessageId other = ContextFactory.Instance.CreateReplicationGroupMessageId(entryRef);
                                 if (other.Compare(msgId) > 0) { // If the stored one is greater than this one, we have out of order
                                     ooo = true;
                                 }

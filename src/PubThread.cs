@@ -122,7 +122,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             long offset = this.m_publishProps.OrderOffset;
             int numMsgsAvailable = this.m_msgs.Count;
             bool wantToolData = this.m_statsProps.WantToolData;
-            bool burstOn = false; ;
+            bool burstOn = false;
             // A MaxResends of zero or less falls back to 3 attempts per message.
             int maxResends = this.m_client.ClientProps.MaxResends > 0 ? this.m_client.ClientProps.MaxResends : 3;
             bool msgSent = false;
@@ -132,8 +132,8 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             // Calculate burst parameters
             if ((this.m_publishProps.BurstDuration > 0) && (this.m_publishProps.InterBurstDuration > 0))
             {
-                burstDuration = TimeSpan.FromSeconds((double)this.m_publishProps.BurstDuration);
-                interBurstDuration = TimeSpan.FromSeconds((double)this.m_publishProps.InterBurstDuration);
+                burstDuration = TimeSpan.FromSeconds(this.m_publishProps.BurstDuration);
+                interBurstDuration = TimeSpan.FromSeconds(this.m_publishProps.InterBurstDuration);
                 burstOn = true;
             }
 

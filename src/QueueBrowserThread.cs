@@ -140,7 +140,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                     
                     if ( ! msgsBrowsed ) 
                     {
-                        Thread.Sleep((int)TimeSpan.FromMilliseconds(100.0).TotalMilliseconds);
+                        Thread.Sleep(100);
                     }
                     
                     if ( bufferedDelete && toDeleteBuffer.Count >= deleteBufSize) 

@@ -28,14 +28,12 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             string LocalAssemblyPath = LocalAssembly.Location;
             FileVersionInfo LocalAssemblyFileVersion = FileVersionInfo.GetVersionInfo(LocalAssemblyPath);
             _FileVersion = LocalAssemblyFileVersion.FileVersion.ToString();
-            FileInfo fi = new FileInfo(LocalAssemblyPath);
             try
             {
                 // The build date comes from the file version's LegalTrademarks field in
                 // "yyyy/MM/dd HH:mm" invariant form. Any parse failure, including an empty or
                 // missing field, lands in the catch, which sets "unknown".
                 DateTime localTimestamp = DateTime.ParseExact(LocalAssemblyFileVersion.LegalTrademarks, @"yyyy/MM/dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
-                string creationDateString = fi.CreationTime.ToString("MMM dd yyyy HH:mm:ss");
                 _BuildDate = localTimestamp.ToString("MMM dd yyyy HH:mm:ss");
             }
             catch (Exception ex)

@@ -279,7 +279,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Utils
                     // Create a new buffer for the chunk
                     byte[] buffer = new byte[10000];
                     // Read a chunk of bytes
-                    readBytesCount = SourceStream.Read(buffer, 0, Convert.ToInt32(buffer.Length));
+                    readBytesCount = SourceStream.Read(buffer, 0, buffer.Length);
                     // Copy from buffer to end of dest
                     Array.Copy(buffer, 0, dest, posInDest, readBytesCount);
                     // Update the position in dest where more data should be copied
