@@ -38,7 +38,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core {
             const int lowRateMaxThreshold = 1000;
             // Gap between requests in ticks (10,000,000 per second); e.g. a rate of 500/s gives
             // 20,000 ticks = 2 ms. A rate of 0 makes this division fail before the loop starts.
-            TimeSpan incrementDelay = TimeSpan.FromTicks((long)(10000000 / m_cacheProps.MsgRate ));
+            TimeSpan incrementDelay = TimeSpan.FromTicks((long)(TimeSpan.TicksPerSecond / m_cacheProps.MsgRate ));
 			TimeSpan delay = TimeSpan.Zero;
 			DateTime nextRequestTime = DateTime.MinValue;
 			long msgsPublished = 0;

@@ -1584,7 +1584,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                         // This placeholder gives the CRC field a value before EncodedSize is
                         // taken. The real CRC, computed after the offset is known, overwrites it
                         // at the end of this block.
-                        msg.ToolData.CrcBinAttach = 0x01;
+                        msg.ToolData.CrcBinAttach = MsgProperties.CRC_PLACEHOLDER;
                         // The receiver reads this attachment with the tool data in front and the
                         // payload after it. EncodedSize is read only after CrcBinAttach has a
                         // value, so the reserved size already counts the CRC field that is filled
@@ -1649,11 +1649,11 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 {
                     if (msgProps.ToolData.HasCrcXmlPayload())
                     {
-                        map.AddInt32("x", msgProps.ToolData.CrcXmlPayload);
+                        map.AddInt32(ToolData.PROP_CRC_XML_PAYLOAD, msgProps.ToolData.CrcXmlPayload);
                     }
                     if (msgProps.ToolData.HasCrcBinAttach())
                     {
-                        map.AddInt32("b", msgProps.ToolData.CrcBinAttach);
+                        map.AddInt32(ToolData.PROP_CRC_BIN_ATTACH, msgProps.ToolData.CrcBinAttach);
                     }
                 }
 
@@ -1661,12 +1661,12 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 // check alone, only the id is sent.
                 if (m_txStatsProps.WantOrderMemory)
                 {
-                    map.AddInt32("s", msgProps.ToolData.StreamId);
-                    map.AddInt64("m", msgProps.ToolData.MsgId);
+                    map.AddInt32(ToolData.PROP_STREAM_ID, msgProps.ToolData.StreamId);
+                    map.AddInt64(ToolData.PROP_MESSAGE_ID, msgProps.ToolData.MsgId);
                 }
                 else if (m_txStatsProps.WantOrderCheck)
                 {
-                    map.AddInt64("m", msgProps.ToolData.MsgId);
+                    map.AddInt64(ToolData.PROP_MESSAGE_ID, msgProps.ToolData.MsgId);
                 }
 
                 if (m_txStatsProps.WantLatency)
@@ -1676,11 +1676,11 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                     {
                         msgProps.ToolData.Latency = HighResolutionCounter.GetTickCount();
                     }
-                    map.AddInt64("l", msgProps.ToolData.Latency);
+                    map.AddInt64(ToolData.PROP_LATENCY, msgProps.ToolData.Latency);
                 }
                 if (msgProps.ToolData.Republished)
                 {
-                    map.AddBool("r", msgProps.ToolData.Republished);
+                    map.AddBool(ToolData.PROP_REPUBLISHED, msgProps.ToolData.Republished);
                 }
                 // In this mode the partition key goes into the same property map. _BuildMsg adds
                 // it only when tool data is not carried in properties, so it is never written
@@ -1730,13 +1730,13 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 KeyValuePair<string, ISDTField> fieldItem = map.GetNext();
                 // Every tool-data key is one character long. Any longer key, such as the
                 // JMSXGroupID partition key, is skipped here without touching the mask.
-                if (fieldItem.Key.Length > 1)
+                if (fieldItem.Key.Length > ToolData.PROP_MAX_LENGTH)
                 {
                     if (logger.IsDebugEnabled) { logger.Debug("CLIENT " + IdStr + ": Unrecognized user property '{0}' while reading tool data", fieldItem.Key); }
                     continue;
                 }
 
-                if ((reqVals & ToolData.TOOLDATA_BIT_LATENCY) != 0 && fieldItem.Key == "l")
+                if ((reqVals & ToolData.TOOLDATA_BIT_LATENCY) != 0 && fieldItem.Key == ToolData.PROP_LATENCY)
                 {
                     toolData.Latency = (Int64)fieldItem.Value.Value;
                     // Each bit is cleared on its first match. A repeated key then fails the mask
@@ -1750,7 +1750,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 // message.
                 try
                 {
-                    if ((reqVals & ToolData.TOOLDATA_BIT_CRC_XMLBODY) != 0 && fieldItem.Key == "x")
+                    if ((reqVals & ToolData.TOOLDATA_BIT_CRC_XMLBODY) != 0 && fieldItem.Key == ToolData.PROP_CRC_XML_PAYLOAD)
                     {
                         toolData.CrcXmlPayload = (Int32)fieldItem.Value.Value;
                         reqVals ^= ToolData.TOOLDATA_BIT_CRC_XMLBODY;
@@ -1766,7 +1766,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
                 try
                 {
-                    if ((reqVals & ToolData.TOOLDATA_BIT_CRC_BINATTACH) != 0 && fieldItem.Key == "b")
+                    if ((reqVals & ToolData.TOOLDATA_BIT_CRC_BINATTACH) != 0 && fieldItem.Key == ToolData.PROP_CRC_BIN_ATTACH)
                     {
                         toolData.CrcBinAttach = (Int32)fieldItem.Value.Value;
                         reqVals ^= ToolData.TOOLDATA_BIT_CRC_BINATTACH;
@@ -1782,7 +1782,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
                 try
                 {
-                    if ((reqVals & ToolData.TOOLDATA_BIT_MSG_ID) != 0 && fieldItem.Key == "m")
+                    if ((reqVals & ToolData.TOOLDATA_BIT_MSG_ID) != 0 && fieldItem.Key == ToolData.PROP_MESSAGE_ID)
                     {
                         toolData.MsgId = (Int64)fieldItem.Value.Value;
                         reqVals ^= ToolData.TOOLDATA_BIT_MSG_ID;
@@ -1796,7 +1796,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
                 try
                 {
-                    if ((reqVals & ToolData.TOOLDATA_BIT_STREAM_ID) != 0 && fieldItem.Key == "s")
+                    if ((reqVals & ToolData.TOOLDATA_BIT_STREAM_ID) != 0 && fieldItem.Key == ToolData.PROP_STREAM_ID)
                     {
                         toolData.StreamId = (Int32)fieldItem.Value.Value;
                         reqVals ^= ToolData.TOOLDATA_BIT_STREAM_ID;
@@ -1810,7 +1810,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
 
                 try
                 {
-                    if ((reqVals & ToolData.TOOLDATA_BIT_REPUBLISHED) != 0 && fieldItem.Key == "r")
+                    if ((reqVals & ToolData.TOOLDATA_BIT_REPUBLISHED) != 0 && fieldItem.Key == ToolData.PROP_REPUBLISHED)
                     {
                         toolData.Republished = true;
                         reqVals ^= ToolData.TOOLDATA_BIT_REPUBLISHED;
@@ -2533,7 +2533,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             
 	        // A username is generated unless none was given and the scheme is client-certificate,
 	        // kerberos or oauth2. Those schemes then connect with a null username.
-	        if (m_clientProps.Username != "" || (m_clientProps.Username == "" && m_clientProps.AuthenticationScheme != "client-certificate" && m_clientProps.AuthenticationScheme != "kerberos" && m_clientProps.AuthenticationScheme != "oauth2"))
+	        if (m_clientProps.Username != "" || (m_clientProps.Username == "" && m_clientProps.AuthenticationScheme != AuthenticationScheme.CLIENT_CERTIFICATE && m_clientProps.AuthenticationScheme != AuthenticationScheme.GSS_KRB && m_clientProps.AuthenticationScheme != AuthenticationScheme.OAUTH2))
             {
                 sessionProps.UserName = m_clientProps.GenerateClientUsername(Id);
             }
@@ -2630,11 +2630,11 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             }
             if (m_clientProps.ADAckEventMode != "")
             {
-                if (m_clientProps.ADAckEventMode == "per-message")
+                if (m_clientProps.ADAckEventMode == AckEventMode.PER_MSG)
                 {
                     sessionProps.AckEventMode = SessionProperties.AckMode.PER_MESSAGE;
                 }
-                else if (m_clientProps.ADAckEventMode == "windowed")
+                else if (m_clientProps.ADAckEventMode == AckEventMode.WINDOWED)
                 {
                     sessionProps.AckEventMode = SessionProperties.AckMode.WINDOWED;
                 }
@@ -2731,19 +2731,19 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
             if (m_clientProps.AuthenticationScheme != "")
             {
                 // An unrecognised scheme string leaves the API default scheme in place.
-                if (m_clientProps.AuthenticationScheme == "basic")
+                if (m_clientProps.AuthenticationScheme == AuthenticationScheme.BASIC)
                 {
                     sessionProps.AuthenticationScheme = AuthenticationSchemes.BASIC;
                 }
-                else if (m_clientProps.AuthenticationScheme == "client-certificate")
+                else if (m_clientProps.AuthenticationScheme == AuthenticationScheme.CLIENT_CERTIFICATE)
                 {
                     sessionProps.AuthenticationScheme = AuthenticationSchemes.CLIENT_CERTIFICATE;
                 }
-                else if (m_clientProps.AuthenticationScheme == "kerberos")
+                else if (m_clientProps.AuthenticationScheme == AuthenticationScheme.GSS_KRB)
                 {
                     sessionProps.AuthenticationScheme = AuthenticationSchemes.KERBEROS;
                 }
-                else if (m_clientProps.AuthenticationScheme == "oauth2")
+                else if (m_clientProps.AuthenticationScheme == AuthenticationScheme.OAUTH2)
                 {
                     sessionProps.AuthenticationScheme = AuthenticationSchemes.OAUTH2;
                 }

@@ -89,7 +89,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Core
                 // One message's interval in 100 ns DateTime ticks. For example, a rate of 5000
                 // msg/s gives 2000 ticks, which is 0.2 ms. A rate of 0 leaves the delay at 0 and
                 // there is no throttling.
-                ticksToDelay = (long)((1E7 / this.m_publishProps.MsgRate));
+                ticksToDelay = (long)(TimeSpan.TicksPerSecond / this.m_publishProps.MsgRate);
             }
 
             DateTime lastBurstTime = DateTime.UtcNow;

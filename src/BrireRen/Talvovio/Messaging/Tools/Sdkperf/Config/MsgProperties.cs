@@ -23,7 +23,7 @@ namespace BrireRen.Talvovio.Messaging.Tools.Sdkperf.Config
         /// goes into the attachment, just before it takes ToolData.EncodedSize as the offset of
         /// its CRC; the real CRC replaces it right after.
         /// </summary>
-        private const int CRC_PLACEHOLDER = 0x01;
+        internal const int CRC_PLACEHOLDER = 0x01;
 
         private byte[] m_xmlPayload;
         /// <summary>
